@@ -1,4 +1,4 @@
-using PelsalixController.Parameters;
+using JcaController.Parameters;
 using PriraRen.Parameters;
 using PriraRen.Parser;
 using System;
@@ -196,11 +196,11 @@ namespace PriraRen.Converter
                     // places, so a scale of 2 shows a raw 1234 as 12.34.
                     if (numeric.Scale == 0)
                     {
-                        newParameter.ParameterType = PelsalixController.Parameters.ParameterType.Integer;
+                        newParameter.ParameterType = JcaController.Parameters.ParameterType.Integer;
                     }
                     else
                     {
-                        newParameter.ParameterType = PelsalixController.Parameters.ParameterType.Number;
+                        newParameter.ParameterType = JcaController.Parameters.ParameterType.Number;
                         newParameter.DecimalPlaces = (uint)numeric.Scale;
                     }
 
@@ -220,7 +220,7 @@ namespace PriraRen.Converter
                     break;
                 case Parameters.ParameterType.String:
                     var stringParam = (StringParameterDescriptor)param;
-                    newParameter.ParameterType = PelsalixController.Parameters.ParameterType.String;
+                    newParameter.ParameterType = JcaController.Parameters.ParameterType.String;
                     // Throws InvalidCastException when a legacy length is negative, since the cast
                     // is unchecked only by default.
                     newParameter.MinLength = (uint)stringParam.MinimumLength;
@@ -231,14 +231,14 @@ namespace PriraRen.Converter
                     var boolean = (BooleanParameterDescriptor)param;
                     // Booleans are stored as integers, with the on and off labels used for display
                     // and bool as the value type.
-                    newParameter.ParameterType = PelsalixController.Parameters.ParameterType.Integer;
+                    newParameter.ParameterType = JcaController.Parameters.ParameterType.Integer;
                     newParameter.OnLabel = boolean.OnLabel;
                     newParameter.OffLabel = boolean.OffLabel;
                     newParameter.ObjectType = typeof(bool);
                     break;
                 case Parameters.ParameterType.Enumeration:
                     var enumeration = (EnumerationParameterDescriptor)param;
-                    newParameter.ParameterType = PelsalixController.Parameters.ParameterType.Integer;
+                    newParameter.ParameterType = JcaController.Parameters.ParameterType.Integer;
                     newParameter.AllowedValues = enumeration.AllowedValues.Select(x => new ParameterEnumerationOption
                     {
                         Name = x.Name,

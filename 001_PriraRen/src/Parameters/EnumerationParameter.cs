@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace PriraRen.Parameters
 {
-    using Common.Logging;
+    using global::Common.Logging;
 
     /// <summary>
     /// A choice-list value stored through an underlying value built from BaseTypeDescriptor;

@@ -7,8 +7,8 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using WindToolsWebService;
-using PelsalixController.Communication;
-using PelsalixController.Parameters;
+using JcaController.Communication;
+using JcaController.Parameters;
 using WindToolsWebService.Models;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -22,7 +22,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Primitives;
 using Common.Tools;
 using Microsoft.AspNetCore.Mvc;
-using PelsalixController.FileOperations;
+using JcaController.FileOperations;
 
 /// <summary>
 /// Holds the module for handling device File Operations

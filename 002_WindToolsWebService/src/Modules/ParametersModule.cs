@@ -34,7 +34,7 @@ namespace WindToolsWebService.Modules
 
                 endpoints.MapPost(RestPaths.SetParameters, async ([FromBody] List<ParameterModel> parameterModels) =>
                 {
-                    List<JcaController.Parameters.ParameterAsyncGetResult> result = await parametersController.SetParameters(parameterModels);
+                    List<JcaController.Parameters.ParameterAsyncSetResult> result = await parametersController.SetParameters(parameterModels);
                     return JsonConvert.SerializeObject(result);
                 });
 
@@ -57,7 +57,7 @@ namespace WindToolsWebService.Modules
                 endpoints.MapPost(RestPaths.PollGet, ([FromBody] List<ParameterModel> parameterModels) =>
                 {
                     parametersController.StartPollingParameters();
-                    List<JcaController.Parameters.IParameter> result = parametersController.ApplyAndGetPolledParameters(parameterModels);
+                    List<ParameterModel> result = parametersController.ApplyAndGetPolledParameters(parameterModels);
                     return JsonConvert.SerializeObject(result);
                 });
 
@@ -66,7 +66,7 @@ namespace WindToolsWebService.Modules
                 endpoints.MapPost(RestPaths.PollSetValues, ([FromBody] List<ParameterModel> updatedParameters) =>
                 {
                     parametersController.StartPollingParameters();
-                    List<JcaController.Parameters.IParameter> result = parametersController.SetPolledParameterValues(updatedParameters);
+                    List<JcaController.Parameters.ParameterSynchronousSetResult> result = parametersController.SetPolledParameterValues(updatedParameters);
                     return JsonConvert.SerializeObject(result);
                 });
 
