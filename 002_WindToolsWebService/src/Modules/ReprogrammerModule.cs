@@ -30,9 +30,9 @@ namespace WindToolsWebService.Modules
 
                 endpoints.MapGet(RestPaths.ReprogramProgress, (HttpContext context) =>
                 {
-                    // A missing query key also yields empty StringValues, which compares equal to
-                    // "", so both an absent and an empty Guid are rejected.
-                    if (context.Request.Query["Guid"] == "")
+                    // A missing query key reads as null and an empty one as "", so both an absent
+                    // and an empty Guid are rejected.
+                    if (string.IsNullOrEmpty(context.Request.Query["Guid"]))
                     {
                         return Results.BadRequest(new ErrorModel()
                         {
