@@ -41,10 +41,17 @@ namespace WindToolsWebService.Controllers
             {
                 var configurationService = new FileConfigurationService(new XmlConfigurationParser());
                 configurationService.LoadConfiguration(file);
+                // The converter names the logo and the file after the configuration, so the name is checked first.
+                string? name = configurationService.GetConfiguration().MetaData.Name;
+                if (!IsFileName(name, "1.0.0"))
+                {
+                    return new ConfigurationModel { ConfigName = name, Success = false, Message = $"{fileName} has no usable configuration name" };
+                }
                 AppConfigConverter.FromLegacy(configurationService.GetConfiguration(), out ApplicationConfiguration? appConfig);
                 return SaveConfig(appConfig!, $"Converted {fileName}");
             }
-            catch (Exception e) when (e is ControllerToolsException || e is System.Xml.XmlException)
+            // A bad logo (base64 or image data) or a non-numeric enumeration base type fails in the converter.
+            catch (Exception e) when (e is ControllerToolsException || e is System.Xml.XmlException || e is FormatException || e is ArgumentException || e is InvalidCastException)
             {
                 _logger.Warn($"Could not convert {fileName}: {e.Message}");
                 return new ConfigurationModel { Success = false, Message = e.Message };
@@ -57,9 +64,9 @@ namespace WindToolsWebService.Controllers
             {
                 using var reader = new StreamReader(configFile);
                 ApplicationConfiguration? appConfig = JsonConvert.DeserializeObject<ApplicationConfiguration>(reader.ReadToEnd());
-                if (string.IsNullOrEmpty(appConfig?.Name) || string.IsNullOrEmpty(appConfig.Version))
+                if (appConfig == null || !IsFileName(appConfig.Name, appConfig.Version))
                 {
-                    return new ConfigurationModel { Success = false, Message = $"{fileName} is not a configuration: it has no name or version" };
+                    return new ConfigurationModel { Success = false, Message = $"{fileName} is not a configuration: it has no usable name or version" };
                 }
                 return SaveConfig(appConfig, $"Imported {fileName}");
             }
@@ -80,7 +87,8 @@ namespace WindToolsWebService.Controllers
         /// </summary>
         public ConfigurationModel SetAppConfig(ConfigurationModel configModel)
         {
-            ApplicationConfiguration? appConfig = ReadConfig(GetConfigPath(configModel.ConfigName, configModel.Version));
+            ApplicationConfiguration? appConfig = IsFileName(configModel.ConfigName, configModel.Version)
+                ? ReadConfig(GetConfigPath(configModel.ConfigName, configModel.Version)) : null;
             if (appConfig == null)
             {
                 return new ConfigurationModel { ConfigName = configModel.ConfigName, Version = configModel.Version, Success = false, Message = "Configuration could not be found" };
@@ -97,6 +105,15 @@ namespace WindToolsWebService.Controllers
         {
             File.WriteAllText(GetConfigPath(appConfig.Name, appConfig.Version), JsonConvert.SerializeObject(appConfig, Formatting.Indented));
             return CreateModel(appConfig, true, message);
+        }
+
+        /// <summary>
+        /// True when name and version are given and make a plain file name, one that stays in its folder.
+        /// </summary>
+        private static bool IsFileName(string? name, string? version)
+        {
+            return !string.IsNullOrWhiteSpace(name) && !string.IsNullOrWhiteSpace(version)
+                && $"{name}_V{version}".IndexOfAny(Path.GetInvalidFileNameChars().Append('/').Append('\\').ToArray()) < 0;
         }
 
         private static string GetConfigPath(string name, string version)

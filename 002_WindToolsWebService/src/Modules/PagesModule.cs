@@ -55,10 +55,11 @@ public static class PagesModule
 
         endpoints.MapGet("/config-images/{ImageName}", async context =>
         {
-            // The route value has to be a string that resolves inside the image folder. This
+            // The route value has to name an existing file inside the image folder. This
             // blocks names like "..%2Fsecret" that would escape it.
             if (context.Request.RouteValues["ImageName"] is not string imageName
-                || !IsPathInsideDirectory(FilePaths.CONFIG_IMAGES_PATH, Path.Combine(FilePaths.CONFIG_IMAGES_PATH, imageName)))
+                || !IsPathInsideDirectory(FilePaths.CONFIG_IMAGES_PATH, Path.Combine(FilePaths.CONFIG_IMAGES_PATH, imageName))
+                || !File.Exists(Path.Combine(FilePaths.CONFIG_IMAGES_PATH, imageName)))
             {
                 context.Response.StatusCode = 400;
                 await context.Response.WriteAsJsonAsync(new ErrorModel()
@@ -66,8 +67,6 @@ public static class PagesModule
                 return;
             }
 
-            // A name that passes the check but does not exist makes ReadAllBytesAsync throw
-            // instead of returning a 400.
             byte[] imageBytes = await File.ReadAllBytesAsync(Path.Combine(FilePaths.CONFIG_IMAGES_PATH, imageName));
             // Every image is sent as PNG, whatever its actual file type.
             context.Response.ContentType = "image/png";
