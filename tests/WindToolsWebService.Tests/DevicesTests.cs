@@ -128,7 +128,6 @@ namespace WindToolsWebService.Tests
             Assert.Empty(await GetSerialNumbersAsync());
 
             await _service.Client.GetAsync("/api-v1/ping");
-            await WaitFor(x => x.Count > 0);
             Assert.Contains("WTC-1001", await GetSerialNumbersAsync());
         }
 

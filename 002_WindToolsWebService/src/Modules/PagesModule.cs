@@ -77,6 +77,7 @@ public static class PagesModule
         {
             // The last ping is recorded in local time.
             pagesController.LastPing = DateTime.Now;
+            pagesController.NewConnection();
             return HttpStatusCode.OK;
         });
 
