@@ -57,6 +57,15 @@ namespace WindToolsWebService.Tests
         }
 
         [Fact]
+        public async Task ConvertTakesANamespacedRootAndCommentsInDataLogging()
+        {
+            string jcf = TestJcf.Replace("<controllerToolsConfiguration ", "<controllerToolsConfiguration xmlns=\"urn:windtools\" ")
+                .Replace("</dataPages>", "</dataPages><dataLogging><!-- position --><logOption option=\"GPS\" latitude=\"1\" longitude=\"2\" SOG=\"3\"/></dataLogging>");
+            JsonElement model = await PostFileAsync("/api-v1/configs/convert", jcf, "WindTool.jcf");
+            Assert.True(model.GetProperty("Success").GetBoolean(), model.GetProperty("Message").GetString());
+        }
+
+        [Fact]
         public async Task SetMakesTheConfigurationCurrent()
         {
             await _service.SetTestConfigurationAsync();

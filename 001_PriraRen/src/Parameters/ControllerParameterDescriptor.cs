@@ -63,10 +63,9 @@ namespace PriraRen.Parameters
         }
 
         /// <summary>
-        /// Only sets IncludeInList; type, id and name are left at defaults and no name check is
-        /// made.
+        /// The same as the constructor above, with the id given first.
         /// </summary>
-        protected ControllerParameterDescriptor( uint id, ParameterType type, string name )
+        protected ControllerParameterDescriptor( uint id, ParameterType type, string name ) : this( type, id, name )
         {
             IncludeInList = true;
         }

@@ -65,14 +65,9 @@ namespace PriraRen.Parameters
             // First call the base class to update its value
             var sizeUsed = _underlyingInstance.Update( source, offset );
 
-            // Writes the option name back through Value. If no option matched, _currentValue is
-            // null and the NullReferenceException is caught and logged, leaving the freshly read
-            // number in place.
-            try {
-                Value = _currentValue.Name;
-            }
-            catch( NullReferenceException e ) {
-                Log.Warn( "Enumeration value was null.", e );
+            // Refresh the option cache so it tracks the freshly read number.
+            lock( _lock ) {
+                RefreshCurrentOption();
             }
 
             return sizeUsed;

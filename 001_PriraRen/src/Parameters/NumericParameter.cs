@@ -27,8 +27,8 @@ namespace PriraRen.Parameters
 
             set {
                 lock (_lock) {
-                    // Integer and floating types are treated as raw integers and stored without
-                    // scaling; only decimal goes through SetValue and is multiplied by
+                    // Integer types are treated as raw integers and stored without scaling;
+                    // floating types and decimal go through SetValue and are multiplied by
                     // ScaleFactor. Non-IConvertible values are ignored silently.
                     if (value is IConvertible convertibleValue) {
                         byte[] newRawValue = null; // we'll convert to an array from the raw value and then update ourselves with the new array
@@ -91,14 +91,12 @@ namespace PriraRen.Parameters
                             }
 
                             case TypeCode.Single: {
-                                // BitConverter float and double bytes are IEEE bits, which Update
-                                // then reads as an integer, not as the numeric value.
-                                newRawValue = BitConverter.GetBytes(convertibleValue.ToSingle(CultureInfo.InvariantCulture));
+                                SetValue(convertibleValue.ToDecimal(CultureInfo.InvariantCulture));
                                 break;
                             }
 
                             case TypeCode.Double: {
-                                newRawValue = BitConverter.GetBytes(convertibleValue.ToDouble(CultureInfo.InvariantCulture));
+                                SetValue(convertibleValue.ToDecimal(CultureInfo.InvariantCulture));
                                 break;
                             }
 
@@ -303,63 +301,64 @@ namespace PriraRen.Parameters
                 throw new ArgumentNullException(nameof(bytes));
             }
 
-            // Determine how much to read. Minimum of available source data or destination data
-            Array.Clear( _sized, 0, _sized.Length );
-            // This result is overwritten on the next line; only the source-length limit applies.
-            var maxUsable = Math.Min( this.Descriptor.Size, _sized.Length );
-
-            // Value to be extracted is not the right size, or the buffer is too small.
-            maxUsable = Math.Min( this.Descriptor.Size, bytes.Length - offset );
-
-            // Copy the source array into the destination --
-            Array.Copy( bytes, offset, _sized, 0, maxUsable );
-
-            object result       = null;
-
-            switch( _descriptor.Size ) {
-                case 1:
-                    if (_descriptor.Signed) {
-                        result = (SByte) 0;
-                        result = (SByte) _sized[0];
-                    } else {
-                        result = _sized[0];
-                    }
-
-                    break;
-
-                case 2:
-                    if( _descriptor.Signed ) {
-                        result = BitConverter.ToInt16( _sized, 0 );
-                    } else {
-                        result = BitConverter.ToUInt16( _sized, 0 );
-                    }
-
-                    break;
-
-                case 4:
-                    if( _descriptor.Signed ) {
-                        result = BitConverter.ToInt32( _sized, 0 );
-                    } else {
-                        result = BitConverter.ToUInt32( _sized, 0 );
-                    }
-
-                    break;
-
-                case 8:
-                    if( _descriptor.Signed ) {
-                        result = BitConverter.ToInt64( _sized, 0 );
-                    } else {
-                        result = BitConverter.ToUInt64( _sized, 0 );
-                    }
-
-                    break;
-
-                default:
-                    throw new InvalidOperationException( "Unknown integer size" );
-            }
-
-            // Assign the appropriate value to the stored value, and its corresponding bytes to the bytes array
+            // The scratch buffer is shared, so it is filled and read under the same lock as the value.
             lock( _lock ) {
+                // Determine how much to read. Minimum of available source data or destination data
+                Array.Clear( _sized, 0, _sized.Length );
+                // This result is overwritten on the next line; only the source-length limit applies.
+                var maxUsable = Math.Min( this.Descriptor.Size, _sized.Length );
+
+                // Value to be extracted is not the right size, or the buffer is too small.
+                maxUsable = Math.Min( this.Descriptor.Size, bytes.Length - offset );
+
+                // Copy the source array into the destination --
+                Array.Copy( bytes, offset, _sized, 0, maxUsable );
+
+                object result       = null;
+
+                switch( _descriptor.Size ) {
+                    case 1:
+                        if (_descriptor.Signed) {
+                            result = (SByte) 0;
+                            result = (SByte) _sized[0];
+                        } else {
+                            result = _sized[0];
+                        }
+
+                        break;
+
+                    case 2:
+                        if( _descriptor.Signed ) {
+                            result = BitConverter.ToInt16( _sized, 0 );
+                        } else {
+                            result = BitConverter.ToUInt16( _sized, 0 );
+                        }
+
+                        break;
+
+                    case 4:
+                        if( _descriptor.Signed ) {
+                            result = BitConverter.ToInt32( _sized, 0 );
+                        } else {
+                            result = BitConverter.ToUInt32( _sized, 0 );
+                        }
+
+                        break;
+
+                    case 8:
+                        if( _descriptor.Signed ) {
+                            result = BitConverter.ToInt64( _sized, 0 );
+                        } else {
+                            result = BitConverter.ToUInt64( _sized, 0 );
+                        }
+
+                        break;
+
+                    default:
+                        throw new InvalidOperationException( "Unknown integer size" );
+                }
+
+                // Assign the appropriate value to the stored value, and its corresponding bytes to the bytes array
                 // _bytes is always Size bytes after a raw update, even if the source was shorter.
                 _bytes = new byte[_descriptor.Size];
                 Array.Copy( _sized, _bytes, _descriptor.Size );
@@ -369,9 +368,9 @@ namespace PriraRen.Parameters
                 } else {
                     this._value = Convert.ToUInt64( result );
                 }
-            }
 
-            return maxUsable;
+                return maxUsable;
+            }
         }
 
         /// <summary>

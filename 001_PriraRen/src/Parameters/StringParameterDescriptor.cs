@@ -19,8 +19,7 @@ namespace PriraRen.Parameters
         public int MaximumLength { get; set; }
 
         /// <summary>
-        /// A length outside the limits returns an empty string, not null, so callers checking for
-        /// null see it as a failure.
+        /// A length outside the limits returns an error text; a valid value returns null.
         /// </summary>
         public string Validate( StringParameter parameter )
         {
@@ -38,7 +37,7 @@ namespace PriraRen.Parameters
                 return null;
             }
             
-            return String.Empty;
+            return "Length outside specified range";
         }
 
         public override string Validate( ControllerParameter parameter )

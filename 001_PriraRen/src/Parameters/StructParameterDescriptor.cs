@@ -15,8 +15,7 @@ namespace PriraRen.Parameters
         /// </summary>
         private readonly object _lock = new();
         /// <summary>
-        /// Holds the concatenated element bytes from the last value set; stays null until the
-        /// setter has run.
+        /// Holds the concatenated element bytes as last set or read by GetBytes.
         /// </summary>
         protected byte[]? _bytes;
 
@@ -89,8 +88,8 @@ namespace PriraRen.Parameters
         }
 
         /// <summary>
-        /// Elements read one after another from the front of the buffer; the returned count is how
-        /// many bytes they used.
+        /// Elements read one after another from the offset; the returned count is how many bytes
+        /// they used.
         /// </summary>
         public override int Update(byte[] bytes, int offset = 0)
         {
@@ -107,11 +106,11 @@ namespace PriraRen.Parameters
                 {
                     // Stops handing bytes to the remaining elements once the buffer is used up, so
                     // a short buffer leaves them unchanged.
-                    if (bytesUsed < bytes.Length)
+                    if (offset + bytesUsed < bytes.Length)
                     {
-                        // The offset passed is the running count, not the offset argument, so
-                        // decoding always starts at index 0.
-                        bytesUsed += Elements[i].Update(bytes, bytesUsed);
+                        // Each element starts where the one before it stopped, counted from the
+                        // offset argument.
+                        bytesUsed += Elements[i].Update(bytes, offset + bytesUsed);
                     }
                 }
             }
@@ -123,12 +122,19 @@ namespace PriraRen.Parameters
         {
             lock (_lock)
             {
+                // Built from the elements on every call, so it follows Update and RestoreBytes too.
+                var bytes = new List<byte>();
+                if (Elements is not null)
+                    foreach (var element in Elements)
+                        bytes.AddRange(element.GetBytes());
+
+                _bytes = bytes.ToArray();
                 return _bytes;
             }
         }
 
         /// <summary>
-        /// Decodes into the elements but leaves the cached bytes from GetBytes untouched.
+        /// Decodes into the elements, which GetBytes then reflects.
         /// </summary>
         public override void RestoreBytes(byte[] bytes)
         {

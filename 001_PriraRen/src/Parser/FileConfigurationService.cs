@@ -49,7 +49,7 @@ namespace PriraRen.Parser
         public LegacyApplicationConfiguration GetConfiguration()
         {
             // Reading the configuration before any LoadConfiguration call has finished throws; a
-            // parse that threw leaves this flag false.
+            // parse that threw or returned false leaves this flag false.
             if (_loadAttempted) return Parser.ParsedConfiguration;
 
             throw new ControllerToolsException("Must attempt to load configuration before accessing it");
@@ -61,9 +61,10 @@ namespace PriraRen.Parser
             // ignored, and an empty call throws ArgumentException.
             if (arguments.Length >= 1)
             {
+                bool parsed;
                 try
                 {
-                    Parser.Parse(arguments[0]);
+                    parsed = Parser.Parse(arguments[0]);
                 }
                 catch (System.IO.FileNotFoundException)
                 {
@@ -75,10 +76,10 @@ namespace PriraRen.Parser
                     throw;
                 }
 
-                // Set only after Parse returns without throwing, so a failed load keeps
+                // Set only when Parse returns true without throwing, so a failed load keeps
                 // GetConfiguration closed.
-                _loadAttempted = true;
-                return true;
+                _loadAttempted = parsed;
+                return parsed;
             }
             throw new ArgumentException("Expected more arguments - [0] should be filename", nameof(arguments));
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 
 namespace PriraRen.Parser
@@ -35,6 +36,9 @@ namespace PriraRen.Parser
 
             foreach (var xmlAttribute in element.Attributes)
             {
+                // Namespace declarations are not metadata, so a namespaced root element passes.
+                if (((XmlAttribute)xmlAttribute).NamespaceURI == "http://www.w3.org/2000/xmlns/") continue;
+
                 switch (((XmlAttribute)xmlAttribute).LocalName)
                 {
                     case IdAttribute:
@@ -60,19 +64,19 @@ namespace PriraRen.Parser
                     case GeneratedAttribute:
                         {
                             DateTime timestamp;
-                            // Parsed with the current culture, so the same text can read as a
-                            // different date on another machine.
-                            if (!DateTime.TryParse(((XmlAttribute) xmlAttribute).Value, out timestamp))
+                            // Parsed with the invariant culture, so the same text reads as the same
+                            // date on every machine.
+                            if (!DateTime.TryParse(((XmlAttribute) xmlAttribute).Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out timestamp))
                                 throw new InvalidConfigurationException("Invalid date/time attribute", GetType().FullName);
                             result.Generated = timestamp;
                             break;
                         }
 
                     // Any attribute other than id, version, name or generated rejects the whole
-                    // root element. The message names the element, not the attribute.
+                    // root element. The message names the attribute.
                     default:
                         throw new InvalidConfigurationException(
-                            string.Format("Unexpected attribute {0} in the root application version", element.LocalName), GetType().FullName);
+                            string.Format("Unexpected attribute {0} in the root application version", ((XmlAttribute)xmlAttribute).Name), GetType().FullName);
                         
                 }
 

@@ -133,6 +133,9 @@ namespace PriraRen.Parser
 					case ParameterNode:
 						var parameter = ParseParameterNode(parameters, rootCategory);
 						if(parameter != null) {
+							var validationError = parameter.Validate();
+							if (validationError != null)
+								throw new InvalidParameterDefinitionException(validationError, typeof(XmlConfigurationParser).Name, parameter.Name, parameter.Id);
 							rootCategory.Parameters.Add(parameter);
 						}
 						break;
@@ -221,9 +224,8 @@ namespace PriraRen.Parser
                             var parameter = ParseParameterNode(child, category);
                             if (parameter != null)
                             {
-                                // Only parameters inside named categories are validated here;
-                                // parameters directly under the parameters section are added
-                                // without this check.
+                                // Parameters directly under the parameters section get the
+                                // same check.
                                 var validationError = parameter.Validate();
                                 if (validationError != null)
                                 {
@@ -984,13 +986,12 @@ namespace PriraRen.Parser
 
 		private void ParseLogoColorAttribute(XmlNode logoNode)
 		{
-			if(logoNode.Attributes != null && logoNode.Attributes.Count == 0) {
+			if(logoNode.Attributes?["backColor"] == null) {
 				return;
 			}
             Log.Debug("Parsing the backColor attribute");
 
-			// Reached when the node has at least one attribute; the value is read from backColor,
-			// so a logo node whose only attributes are others has no backColor entry to read.
+			// Reached only when the node has a backColor attribute.
 			string backColorAttributeInput= logoNode.Attributes["backColor"].Value;
             // The pattern is not anchored, so "x10,20,30y" also matches and takes 10, 20 and 30;
             // each group is a run of digits, so int.Parse sees only digits, and the colour call
@@ -1002,9 +1003,8 @@ namespace PriraRen.Parser
                 var red = m.Groups[1].Value;
                 var green = m.Groups[2].Value;
                 var blue = m.Groups[3].Value;
-                // The alpha component is 1 out of 255, so the stored colour is almost fully
-                // transparent; for example "255,0,0" gives ARGB (1,255,0,0).
-                _configuration.LogoBackColor = Color.FromArgb(1, int.Parse(red), int.Parse(green), int.Parse(blue));
+                // The colour is opaque; for example "255,0,0" gives ARGB (255,255,0,0).
+                _configuration.LogoBackColor = Color.FromArgb(int.Parse(red), int.Parse(green), int.Parse(blue));
             }
             else
             {
@@ -1249,11 +1249,12 @@ namespace PriraRen.Parser
 			foreach (XmlNode logOptions in child.ChildNodes)
 			{
 				// A child with no attribute collection, such as a comment or text node, has null
-				// Attributes, so the indexer on it cannot be reached safely.
+				// Attributes and is skipped.
+				if (logOptions.Attributes == null) continue;
 				DataLoggingId dataLog = new DataLoggingId();
 			    
 				// Missing attributes leave the matching field null instead of failing, and every
-				// child node, including comments, adds one entry to the list.
+				// element child adds one entry to the list.
 				dataLog.Option = logOptions.Attributes["option"]?.InnerText;
 				dataLog.latitudeId = logOptions.Attributes["latitude"]?.InnerText;
 				dataLog.longitudeId = logOptions.Attributes["longitude"]?.InnerText;
