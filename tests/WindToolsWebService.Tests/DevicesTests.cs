@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using JcaController.Communication;
 using Microsoft.Extensions.DependencyInjection;
+using WindToolsService.Common;
 using WindToolsWebService.Controllers;
 
 namespace WindToolsWebService.Tests
@@ -87,6 +88,19 @@ namespace WindToolsWebService.Tests
 
             Assert.True(await Post("/api-v1/remove-polled-serial-device", "SIM-COM2"));
             Assert.False(await Post("/api-v1/remove-polled-serial-device", "SIM-COM2"));
+
+            // A settings file that does not parse reads as the default settings.
+            string saved = File.ReadAllText(FilePaths.SERIAL_ENUMERATION_MODEL_PATH);
+            try
+            {
+                File.WriteAllText(FilePaths.SERIAL_ENUMERATION_MODEL_PATH, "not json");
+                Assert.True(await Post("/api-v1/polled-serial-devices", "SIM-COM2"));
+            }
+            finally
+            {
+                File.WriteAllText(FilePaths.SERIAL_ENUMERATION_MODEL_PATH, saved);
+                await _service.Client.GetAsync("/api-v1/all-serial-enumeration");
+            }
         }
 
         [Fact]

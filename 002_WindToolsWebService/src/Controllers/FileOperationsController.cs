@@ -282,9 +282,9 @@ namespace WindToolsWebService.Controllers
                 };
             }
 
-            // The size is an ASCII byte count, so it matches the file written by StreamWriter only
-            // when the text is ASCII. For example, "a,b\n" gives 4.
-            int filesize = result.ParsedResult == null ? 0 : Encoding.ASCII.GetByteCount(result.ParsedResult);
+            // The size is a UTF-8 byte count, matching the file written by StreamWriter. For
+            // example, "a,b\n" gives 4.
+            int filesize = result.ParsedResult == null ? 0 : Encoding.UTF8.GetByteCount(result.ParsedResult);
             FileOperationsErrorCode errorCode = FileOperationsErrorCode.None;
             StringBuilder sb = new StringBuilder();
             // Error codes not listed here fall through, leaving None and empty notes.

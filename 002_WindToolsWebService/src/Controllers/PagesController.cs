@@ -18,8 +18,9 @@ namespace WindToolsWebService.Controllers
     public class PagesController : IPagesController
     {
         /// <summary>
-        /// Guards _isEnumerating and the start/stop calls on the device connection manager, so the
-        /// poll thread and request threads do not interleave them.
+        /// Guards _isEnumerating, the start/stop calls on the device connection manager and the
+        /// read, change and write of the serial settings file, so the poll thread and request
+        /// threads do not interleave them.
         /// </summary>
         private readonly Object _lock = new Object();
 
@@ -148,17 +149,17 @@ namespace WindToolsWebService.Controllers
         }
 
         /// <summary>
-        /// Any read or parse failure is logged and returns default(T), which is null for the model
-        /// classes. Callers that read members of the result then throw.
+        /// Any read or parse failure is logged and returns a new model with its default values, so
+        /// callers can read its members.
         /// </summary>
-        private T ReadEnumerationModelFile<T>(String filePath)
+        private T ReadEnumerationModelFile<T>(String filePath) where T : new()
         {
-            // If read was to fail due to an exception, this just returns default(T)
-            T model = default(T);
+            // If read was to fail due to an exception, or the file holds no model, this returns a new T
+            T model = new T();
             try
             {
                 String jsonStringModel = File.ReadAllText(filePath);
-                model = JsonConvert.DeserializeObject<T>(jsonStringModel);
+                model = JsonConvert.DeserializeObject<T>(jsonStringModel) ?? model;
             }
             catch (Exception e)
             {
@@ -181,28 +182,31 @@ namespace WindToolsWebService.Controllers
         /// <returns>True if the device was successfully added to the serial polled devices list, false otherwise</returns>
         public bool AddPolledSerialDevice(string deviceToAdd)
         {
-            bool wasDeviceAdded = false;
-
-            // Read the serial enumeration status file
-            SerialEnumerationModel serialEnumerationStatus = ReadEnumerationModelFile<SerialEnumerationModel>(FilePaths.SERIAL_ENUMERATION_MODEL_PATH);
-
-            // A port that is already listed is not written again, and the call returns false.
-            if (!serialEnumerationStatus.SerialPortsList.Contains(deviceToAdd))
+            lock (_lock)
             {
-                // Only ports that the system reports as present can be added.
-                if (_serialPortsFactory.AvailableSerialPorts().Contains(deviceToAdd))
+                bool wasDeviceAdded = false;
+
+                // Read the serial enumeration status file
+                SerialEnumerationModel serialEnumerationStatus = ReadEnumerationModelFile<SerialEnumerationModel>(FilePaths.SERIAL_ENUMERATION_MODEL_PATH);
+
+                // A port that is already listed is not written again, and the call returns false.
+                if (!serialEnumerationStatus.SerialPortsList.Contains(deviceToAdd))
                 {
-                    serialEnumerationStatus.SerialPortsList.Add(deviceToAdd);
-                    // The file is written before enumeration is applied, so a later reread matches
-                    // what is being polled.
-                    File.WriteAllText(FilePaths.SERIAL_ENUMERATION_MODEL_PATH, JsonConvert.SerializeObject(serialEnumerationStatus));
+                    // Only ports that the system reports as present can be added.
+                    if (_serialPortsFactory.AvailableSerialPorts().Contains(deviceToAdd))
+                    {
+                        serialEnumerationStatus.SerialPortsList.Add(deviceToAdd);
+                        // The file is written before enumeration is applied, so a later reread matches
+                        // what is being polled.
+                        File.WriteAllText(FilePaths.SERIAL_ENUMERATION_MODEL_PATH, JsonConvert.SerializeObject(serialEnumerationStatus));
 
-                    ManageSerialEnumeration(serialEnumerationStatus);
-                    wasDeviceAdded = true;
+                        ManageSerialEnumeration(serialEnumerationStatus);
+                        wasDeviceAdded = true;
+                    }
                 }
-            }
 
-            return wasDeviceAdded;
+                return wasDeviceAdded;
+            }
         }
 
 
@@ -213,21 +217,24 @@ namespace WindToolsWebService.Controllers
         /// <returns>True if the device was successfully removed from the serial polled devices list, false otherwise</returns>
         public bool RemovePolledDevice(string deviceToRemove)
         {
-            bool wasDeviceRemoved = false;
-
-            // Read the serial enumeration status file
-            SerialEnumerationModel serialEnumerationStatus = ReadEnumerationModelFile<SerialEnumerationModel>(FilePaths.SERIAL_ENUMERATION_MODEL_PATH);
-
-            if (serialEnumerationStatus.SerialPortsList.Contains(deviceToRemove))
+            lock (_lock)
             {
-                serialEnumerationStatus.SerialPortsList.Remove(deviceToRemove);
-                File.WriteAllText(FilePaths.SERIAL_ENUMERATION_MODEL_PATH, JsonConvert.SerializeObject(serialEnumerationStatus));
+                bool wasDeviceRemoved = false;
 
-                ManageSerialEnumeration(serialEnumerationStatus);
-                wasDeviceRemoved = true;
+                // Read the serial enumeration status file
+                SerialEnumerationModel serialEnumerationStatus = ReadEnumerationModelFile<SerialEnumerationModel>(FilePaths.SERIAL_ENUMERATION_MODEL_PATH);
+
+                if (serialEnumerationStatus.SerialPortsList.Contains(deviceToRemove))
+                {
+                    serialEnumerationStatus.SerialPortsList.Remove(deviceToRemove);
+                    File.WriteAllText(FilePaths.SERIAL_ENUMERATION_MODEL_PATH, JsonConvert.SerializeObject(serialEnumerationStatus));
+
+                    ManageSerialEnumeration(serialEnumerationStatus);
+                    wasDeviceRemoved = true;
+                }
+
+                return wasDeviceRemoved;
             }
-
-            return wasDeviceRemoved;
         }
 
         /// <summary>
@@ -325,10 +332,13 @@ namespace WindToolsWebService.Controllers
         /// </summary>
         public void SetSerialEnumerationStatus(bool allSerialEnabled)
         {
-            SerialEnumerationModel model = ReadEnumerationModelFile<SerialEnumerationModel>(FilePaths.SERIAL_ENUMERATION_MODEL_PATH);
-            model.AllSerialEnabled = allSerialEnabled;
-            File.WriteAllText(FilePaths.SERIAL_ENUMERATION_MODEL_PATH, JsonConvert.SerializeObject(model));
-            ManageSerialEnumeration(model);
+            lock (_lock)
+            {
+                SerialEnumerationModel model = ReadEnumerationModelFile<SerialEnumerationModel>(FilePaths.SERIAL_ENUMERATION_MODEL_PATH);
+                model.AllSerialEnabled = allSerialEnabled;
+                File.WriteAllText(FilePaths.SERIAL_ENUMERATION_MODEL_PATH, JsonConvert.SerializeObject(model));
+                ManageSerialEnumeration(model);
+            }
         }
 
         public void SetTcpEnumerationStatus(bool isTcpEnabled)

@@ -41,16 +41,21 @@ namespace WindToolsWebService.Controllers
             // it directly. TryAdd keeps any existing entry for the same device.
             _reprogrammerStatus.TryAdd(deviceGuid, new ReprogrammerModel());
 
-            if (reprogrammer != null)
+            try
             {
-                result.Success = await reprogrammer.StartReprogramAsync(device, fileName, fileData);
+                if (reprogrammer != null)
+                {
+                    result.Success = await reprogrammer.StartReprogramAsync(device, fileName, fileData);
+                }
             }
+            finally
+            {
+                // The entry is removed once reprogramming ends, even when it throws, so a later
+                // status query gets a fresh empty model.
+                _reprogrammerStatus.TryRemove(deviceGuid, out _);
 
-            // The entry is removed once reprogramming ends, so a later status query gets a fresh
-            // empty model.
-            _reprogrammerStatus.TryRemove(deviceGuid, out _);
-
-            reprogrammer.ReprogramStatusUpdate -= reprogrammerStatusHandler;
+                reprogrammer.ReprogramStatusUpdate -= reprogrammerStatusHandler;
+            }
 
             return result;
         }

@@ -66,10 +66,9 @@ public static class FileOperationsModule
         endpoints.MapGet(RestPaths.FileProgress,
             (HttpContext context) =>
             {
-                // This catches only a parameter sent with an empty value. When the parameter is
-                // left out entirely, the check passes and the missing value goes on to
-                // GetCurrentFile.
-                if (context.Request.Query["Guid"] == "")
+                // A missing query key reads as null and an empty one as "", so both an absent
+                // and an empty Guid are rejected.
+                if (string.IsNullOrEmpty(context.Request.Query["Guid"]))
                 {
                     return WriteErrorModelToResponse(context, "You must include the 'Guid' as a parameter");
                 }

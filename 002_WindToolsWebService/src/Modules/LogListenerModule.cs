@@ -1,7 +1,9 @@
+using System.Globalization;
 using System.Net;
 using JcaController.Communication;
 using JcaController.LoggingInterface;
 using WindToolsWebService.Controllers;
+using WindToolsWebService.Models;
 
 namespace WindToolsWebService.Modules
 {
@@ -42,14 +44,19 @@ namespace WindToolsWebService.Modules
         {
             var logListener = controllers.LogListener;
 
-            // A missing or invalid ConnectionType, or a missing TimeStamp, makes Parse throw
-            // instead of returning a 400.
-            DeviceConnectionType type = Enum.Parse<DeviceConnectionType>(context.Request.Query["ConnectionType"]!);
+            // A missing or unknown ConnectionType, or a TimeStamp that does not parse, gets a 400.
+            if (!Enum.TryParse(context.Request.Query["ConnectionType"], out DeviceConnectionType type))
+            {
+                return Results.BadRequest(new ErrorModel() { Url = (string)context.Request.Path, StatusCode = HttpStatusCode.BadRequest, ErrorMessage = "You must include a valid 'ConnectionType' as a parameter" });
+            }
 
             var device = new DeviceIdentifier(context.Request.Query["DeviceName"]!, context.Request.Query["SerialNumber"]!, type);
 
-            // The time is parsed with the server culture. Logs newer than this time are returned.
-            DateTime lastRequested = DateTime.Parse(context.Request.Query["TimeStamp"]!);
+            // The time is parsed with the invariant culture. Logs newer than this time are returned.
+            if (!DateTime.TryParse(context.Request.Query["TimeStamp"], CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime lastRequested))
+            {
+                return Results.BadRequest(new ErrorModel() { Url = (string)context.Request.Path, StatusCode = HttpStatusCode.BadRequest, ErrorMessage = "You must include a valid 'TimeStamp' as a parameter" });
+            }
 
             return Results.Ok(logListener.GetLogsFromDevice(device, lastRequested));
         }

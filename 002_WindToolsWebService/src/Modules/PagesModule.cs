@@ -46,8 +46,8 @@ public static class PagesModule
             }
             catch (Exception e)
             {
-                // On failure the error is logged but nothing is written to the response, so the
-                // client gets an empty response with the default status.
+                // On failure the error is logged and the client gets a server error status.
+                context.Response.StatusCode = 500;
                 logger.Error($"Exception in the root endpoint in {nameof(PagesModule)}" + e.Message);
                 logger.Error($"app.html file path: {htmlFilePath}");
             }
