@@ -90,11 +90,7 @@ namespace PriraRen.Parameters
                                 break;
                             }
 
-                            case TypeCode.Single: {
-                                SetValue(convertibleValue.ToDecimal(CultureInfo.InvariantCulture));
-                                break;
-                            }
-
+                            case TypeCode.Single:
                             case TypeCode.Double: {
                                 SetValue(convertibleValue.ToDecimal(CultureInfo.InvariantCulture));
                                 break;
