@@ -154,7 +154,7 @@ namespace PriraRen.Converter
                     // entry on the category page.
                     if (newParamWithDesc.IncludeInList)
                     {
-                        parameters.Parameters.Add((ParameterId)newParamWithDesc.ParameterId);
+                        parameters.Parameters.Add(newParamWithDesc.ParameterId);
                     }
                 }
 

@@ -1,4 +1,3 @@
-using PriraRen.Parameters;
 using System;
 using System.Globalization;
 
@@ -301,11 +300,9 @@ namespace PriraRen.Parameters
             lock( _lock ) {
                 // Determine how much to read. Minimum of available source data or destination data
                 Array.Clear( _sized, 0, _sized.Length );
-                // This result is overwritten on the next line; only the source-length limit applies.
-                var maxUsable = Math.Min( this.Descriptor.Size, _sized.Length );
 
                 // Value to be extracted is not the right size, or the buffer is too small.
-                maxUsable = Math.Min( this.Descriptor.Size, bytes.Length - offset );
+                var maxUsable = Math.Min( this.Descriptor.Size, bytes.Length - offset );
 
                 // Copy the source array into the destination --
                 Array.Copy( bytes, offset, _sized, 0, maxUsable );
@@ -315,7 +312,6 @@ namespace PriraRen.Parameters
                 switch( _descriptor.Size ) {
                     case 1:
                         if (_descriptor.Signed) {
-                            result = (SByte) 0;
                             result = (SByte) _sized[0];
                         } else {
                             result = _sized[0];

@@ -1,4 +1,3 @@
-using PriraRen.Parameters;
 using System;
 
 #region Using

@@ -34,16 +34,16 @@ namespace PriraRen.Parser
             // false.
             if (element.Attributes == null) return result;
 
-            foreach (var xmlAttribute in element.Attributes)
+            foreach (XmlAttribute xmlAttribute in element.Attributes)
             {
                 // Namespace declarations are not metadata, so a namespaced root element passes.
-                if (((XmlAttribute)xmlAttribute).NamespaceURI == "http://www.w3.org/2000/xmlns/") continue;
+                if (xmlAttribute.NamespaceURI == "http://www.w3.org/2000/xmlns/") continue;
 
-                switch (((XmlAttribute)xmlAttribute).LocalName)
+                switch (xmlAttribute.LocalName)
                 {
                     case IdAttribute:
                         Guid id;
-                        if (!Guid.TryParse(((XmlAttribute)xmlAttribute).Value, out id))
+                        if (!Guid.TryParse(xmlAttribute.Value, out id))
                             throw new InvalidConfigurationException("Cannot parse the id attribute", GetType().FullName);
                         result.Id = id;
                         break;
@@ -51,14 +51,14 @@ namespace PriraRen.Parser
                     case VersionAttribute:
                         {
                             int version;
-                            if (!int.TryParse(((XmlAttribute)xmlAttribute).Value, out version))
+                            if (!int.TryParse(xmlAttribute.Value, out version))
                                 throw new InvalidConfigurationException("Invalid attribute version", GetType().FullName);
                             result.Version = version;
                             break;
                         }
 
                     case NameAttribute:
-                        result.Name = ((XmlAttribute) xmlAttribute).Value;
+                        result.Name = xmlAttribute.Value;
                         break;
 
                     case GeneratedAttribute:
@@ -66,7 +66,7 @@ namespace PriraRen.Parser
                             DateTime timestamp;
                             // Parsed with the invariant culture, so the same text reads as the same
                             // date on every machine.
-                            if (!DateTime.TryParse(((XmlAttribute) xmlAttribute).Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out timestamp))
+                            if (!DateTime.TryParse(xmlAttribute.Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out timestamp))
                                 throw new InvalidConfigurationException("Invalid date/time attribute", GetType().FullName);
                             result.Generated = timestamp;
                             break;
@@ -76,7 +76,7 @@ namespace PriraRen.Parser
                     // root element. The message names the attribute.
                     default:
                         throw new InvalidConfigurationException(
-                            string.Format("Unexpected attribute {0} in the root application version", ((XmlAttribute)xmlAttribute).Name), GetType().FullName);
+                            string.Format("Unexpected attribute {0} in the root application version", xmlAttribute.Name), GetType().FullName);
                         
                 }
 

@@ -167,7 +167,7 @@ namespace WindToolsWebService.Controllers
             List<FileOperationsModel> sortedfiles = files.OrderBy(x => x.FileName).ToList();
 
             DataLogResult? datalogResult = null;
-            using (StreamWriter writer = new StreamWriter(File.Open(GetTempFileName(key.ToString(), "DataLog.csv"), FileMode.Create)))
+            using (StreamWriter writer = new StreamWriter(File.Open(GetTempFileName(key, "DataLog.csv"), FileMode.Create)))
             {
                 List<Stream> streams = new List<Stream>();
                 int filesIndex = 0;
@@ -436,7 +436,7 @@ namespace WindToolsWebService.Controllers
         public string GetTempFileName(string guid, string fileName = "ControllerFiles.zip")
         {
             string tempRoot = Path.GetFullPath(Path.GetTempPath());
-            string folder = Path.GetFullPath(Path.Combine(tempRoot, guid.ToString()));
+            string folder = Path.GetFullPath(Path.Combine(tempRoot, guid));
             string path = Path.GetFullPath(Path.Combine(folder, fileName));
 
             if (!IsWithinFolder(tempRoot, folder) || !IsWithinFolder(folder, path))

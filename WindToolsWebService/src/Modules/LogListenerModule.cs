@@ -47,7 +47,7 @@ namespace WindToolsWebService.Modules
             // A missing or unknown ConnectionType, or a TimeStamp that does not parse, gets a 400.
             if (!Enum.TryParse(context.Request.Query["ConnectionType"], out DeviceConnectionType type))
             {
-                return Results.BadRequest(new ErrorModel() { Url = (string)context.Request.Path, StatusCode = HttpStatusCode.BadRequest, ErrorMessage = "You must include a valid 'ConnectionType' as a parameter" });
+                return Results.BadRequest(new ErrorModel() { Url = context.Request.Path, StatusCode = HttpStatusCode.BadRequest, ErrorMessage = "You must include a valid 'ConnectionType' as a parameter" });
             }
 
             var device = new DeviceIdentifier(context.Request.Query["DeviceName"]!, context.Request.Query["SerialNumber"]!, type);
@@ -55,7 +55,7 @@ namespace WindToolsWebService.Modules
             // The time is parsed with the invariant culture. Logs newer than this time are returned.
             if (!DateTime.TryParse(context.Request.Query["TimeStamp"], CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime lastRequested))
             {
-                return Results.BadRequest(new ErrorModel() { Url = (string)context.Request.Path, StatusCode = HttpStatusCode.BadRequest, ErrorMessage = "You must include a valid 'TimeStamp' as a parameter" });
+                return Results.BadRequest(new ErrorModel() { Url = context.Request.Path, StatusCode = HttpStatusCode.BadRequest, ErrorMessage = "You must include a valid 'TimeStamp' as a parameter" });
             }
 
             return Results.Ok(logListener.GetLogsFromDevice(device, lastRequested));

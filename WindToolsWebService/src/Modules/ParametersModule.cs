@@ -123,7 +123,7 @@ namespace WindToolsWebService.Modules
                         return JsonConvert.SerializeObject(
                             new ErrorModel()
                             {
-                                Url = (string)context.Request.Path,
+                                Url = context.Request.Path,
                                 StatusCode = HttpStatusCode.BadRequest,
                                 ErrorMessage = "You must include a .json file in the request"
                             }
@@ -144,7 +144,7 @@ namespace WindToolsWebService.Modules
                             return JsonConvert.SerializeObject(
                                 new ErrorModel()
                                 {
-                                    Url = (string)context.Request.Path,
+                                    Url = context.Request.Path,
                                     StatusCode = HttpStatusCode.BadRequest,
                                     ErrorMessage = exception.ToString()
                                 }
@@ -161,7 +161,7 @@ namespace WindToolsWebService.Modules
                         return JsonConvert.SerializeObject(
                             new ErrorModel()
                             {
-                                Url = (string)context.Request.Path,
+                                Url = context.Request.Path,
                                 StatusCode = HttpStatusCode.BadRequest,
                                 ErrorMessage = "Parameters not configured in Application Configuration"
                             }

@@ -36,7 +36,7 @@ namespace WindToolsWebService.Modules
                     {
                         return Results.BadRequest(new ErrorModel()
                         {
-                            Url = (string)context.Request.Path,
+                            Url = context.Request.Path,
                             StatusCode = HttpStatusCode.BadRequest,
                             ErrorMessage = "You must include the 'Guid' as a parameter"
                         });
@@ -70,7 +70,7 @@ namespace WindToolsWebService.Modules
                     {
                         return Results.BadRequest(new ErrorModel()
                         {
-                            Url = (string)context.Request.Path,
+                            Url = context.Request.Path,
                             StatusCode = HttpStatusCode.BadRequest,
                             ErrorMessage = "Device can not be found or no file was included in the request"
                         });

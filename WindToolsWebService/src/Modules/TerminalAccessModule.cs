@@ -42,7 +42,7 @@ namespace WindToolsWebService.Modules
                         return Results.BadRequest(
                         new ErrorModel()
                         {
-                            Url = (string)context.Request.Path,
+                            Url = context.Request.Path,
                             StatusCode = HttpStatusCode.BadRequest,
                             ErrorMessage = "Device can not be found"
                         });
