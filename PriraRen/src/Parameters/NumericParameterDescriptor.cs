@@ -196,7 +196,7 @@ namespace PriraRen.Parameters
             if( sized.Length > src.Length && testByte == 1 ) // input array is signed and sized has more values than src
             {
                 for( int i = src.Length; i < sized.Length; i++ ) {
-                    sized.SetValue( (byte) 255, i );
+                    sized.SetValue( Byte.MaxValue, i );
                 }
             }
 
@@ -309,8 +309,8 @@ namespace PriraRen.Parameters
         /// <summary>
         /// Indexed by byte size 0–8; unused sizes hold 0.
         /// </summary>
-        static readonly UInt64[] UnsignedMaximums = new UInt64[] {0, 0xFF, 0xFFFF, 0, 0xffffffff, 0, 0, 0,0xFFFFFFFFffffffff };
-        static readonly Int64[]  SignedMinimums   = new Int64[] { 0, -128,-32768,0,-2147483648,0,0,0,Int64.MinValue };
-        static readonly Int64[]  SignedMaximums   = new Int64[] { 0, 127, 32767, 0, 2147483647, 0,0,0,Int64.MaxValue  };
+        static readonly UInt64[] UnsignedMaximums = new UInt64[] {0, Byte.MaxValue, UInt16.MaxValue, 0, UInt32.MaxValue, 0, 0, 0, UInt64.MaxValue };
+        static readonly Int64[]  SignedMinimums   = new Int64[] { 0, SByte.MinValue, Int16.MinValue, 0, Int32.MinValue, 0, 0, 0, Int64.MinValue };
+        static readonly Int64[]  SignedMaximums   = new Int64[] { 0, SByte.MaxValue, Int16.MaxValue, 0, Int32.MaxValue, 0, 0, 0, Int64.MaxValue };
     }
 }

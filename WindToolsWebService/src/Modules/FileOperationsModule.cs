@@ -93,7 +93,7 @@ public static class FileOperationsModule
                         StatusCode = HttpStatusCode.BadRequest,
                         ErrorMessage = "The file requested for download was not found"
                     };
-                    context.Response.StatusCode = 400;
+                    context.Response.StatusCode = StatusCodes.Status400BadRequest;
                     await context.Response.WriteAsJsonAsync(errorModel);
                 }
                 else
@@ -107,7 +107,7 @@ public static class FileOperationsModule
                             StatusCode = HttpStatusCode.BadRequest,
                             ErrorMessage = "The file requested for download was not found"
                         };
-                        context.Response.StatusCode = 400;
+                        context.Response.StatusCode = StatusCodes.Status400BadRequest;
                         await context.Response.WriteAsJsonAsync(error);
                         return;
                     }

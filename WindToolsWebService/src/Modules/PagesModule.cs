@@ -47,7 +47,7 @@ public static class PagesModule
             catch (Exception e)
             {
                 // On failure the error is logged and the client gets a server error status.
-                context.Response.StatusCode = 500;
+                context.Response.StatusCode = StatusCodes.Status500InternalServerError;
                 logger.Error($"Exception in the root endpoint in {nameof(PagesModule)}" + e.Message);
                 logger.Error($"app.html file path: {htmlFilePath}");
             }
@@ -61,7 +61,7 @@ public static class PagesModule
                 || !IsPathInsideDirectory(FilePaths.CONFIG_IMAGES_PATH, Path.Combine(FilePaths.CONFIG_IMAGES_PATH, imageName))
                 || !File.Exists(Path.Combine(FilePaths.CONFIG_IMAGES_PATH, imageName)))
             {
-                context.Response.StatusCode = 400;
+                context.Response.StatusCode = StatusCodes.Status400BadRequest;
                 await context.Response.WriteAsJsonAsync(new ErrorModel()
                     { Url = context.Request.Path, StatusCode = HttpStatusCode.BadRequest, ErrorMessage = "Invalid Image Name" });
                 return;
