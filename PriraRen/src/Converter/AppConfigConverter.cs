@@ -134,7 +134,7 @@ namespace PriraRen.Converter
         {
             foreach (var category in categories)
             {
-                var parameters = new ApplicationParameterConfig
+                var categoryParamCfg = new ApplicationParameterConfig
                 {
                     PageType = PageType.Parameter,
                     ParentCategory = parentCategory?.Name,
@@ -154,11 +154,11 @@ namespace PriraRen.Converter
                     // entry on the category page.
                     if (newParamWithDesc.IncludeInList)
                     {
-                        parameters.Parameters.Add(newParamWithDesc.ParameterId);
+                        categoryParamCfg.Parameters.Add(newParamWithDesc.ParameterId);
                     }
                 }
 
-                newParamConfigs.Add(parameters);
+                newParamConfigs.Add(categoryParamCfg);
 
                 if (category.Categories.Count != 0)
                 {

@@ -125,13 +125,13 @@ namespace PriraRen.Parser
 				Name = "Parameters"
 			};
 		
-			foreach (XmlNode parameters in child.ChildNodes) {
-				switch(parameters.LocalName) {
+			foreach (XmlNode sectionChild in child.ChildNodes) {
+				switch(sectionChild.LocalName) {
 					case CategoryNode:
-						ParseParameterCategory(parameters, rootCategory); // rootCategory has no parent
+						ParseParameterCategory(sectionChild, rootCategory); // rootCategory has no parent
 						break;
 					case ParameterNode:
-						var parameter = ParseParameterNode(parameters, rootCategory);
+						var parameter = ParseParameterNode(sectionChild, rootCategory);
 						if(parameter != null) {
 							var validationError = parameter.Validate();
 							if (validationError != null)
@@ -142,9 +142,9 @@ namespace PriraRen.Parser
 					default:
 						// Comments are the only other node allowed at this level; whitespace text
 						// nodes would also land here and throw.
-						if (parameters.LocalName != CommentNode)
+						if (sectionChild.LocalName != CommentNode)
 							throw new InvalidConfigurationException(
-							    string.Format("Unexpected node of type {0} in parameters section", parameters.LocalName), 
+							    string.Format("Unexpected node of type {0} in parameters section", sectionChild.LocalName), 
 							    GetType().FullName);
 						break;
 				}
@@ -168,8 +168,8 @@ namespace PriraRen.Parser
 				}
 			}
 			if((parentCat != null) && categoryNode.HasChildNodes) {
-				foreach (XmlNode parameters in categoryNode.ChildNodes) {
-					switch(parameters.LocalName) {
+				foreach (XmlNode categoryChild in categoryNode.ChildNodes) {
+					switch(categoryChild.LocalName) {
 						case ParameterNode:
 						Log.Debug("ParseParameterCategory - starting to parse parameter");
 						var parameter = ParseParameterNode(categoryNode, parentCat);
@@ -179,7 +179,7 @@ namespace PriraRen.Parser
 						break;
 						case CategoryNode:
 						Log.Debug("ParseParameterCategory " + parentCat.Name + ", nested category parsing beginning");
-						ParseParameterCategory(parameters, parentCat);
+						ParseParameterCategory(categoryChild, parentCat);
 					        break;
 					    default:
 					        // all the rest of the cases can be ignored and considered comments
@@ -1150,17 +1150,17 @@ namespace PriraRen.Parser
 			DataPage page = null;
 			
 			Log.Debug("ParseDataPagesSection");
-			foreach (XmlNode parameters in child.ChildNodes) {
-				switch(parameters.LocalName) {
+			foreach (XmlNode sectionChild in child.ChildNodes) {
+				switch(sectionChild.LocalName) {
 						case DataPageNode:
-							page = ParseDataPage(parameters);
+							page = ParseDataPage(sectionChild);
 							if(page != null) {
 								Log.Debug("Successfully parsed live data page definition " + page.Title);
 								_configuration.DataPages.Add(page);
 							}
 							break;
 						default:
-							throw new InvalidConfigurationException(string.Format("Unexpected node of type {0} in data pages section", parameters.LocalName), GetType().FullName);
+							throw new InvalidConfigurationException(string.Format("Unexpected node of type {0} in data pages section", sectionChild.LocalName), GetType().FullName);
 				}
 			}
 		}

@@ -24,13 +24,13 @@ namespace WindToolsWebService.Controllers
         private IWorkerFactory _workerFactory;
         private ConcurrentDictionary<string, FileOperationsModel> _currentFile;
         private ILog _logger;
-        private ConcurrentDictionary<string, CancellationTokenSource> _cancellationTokenSource;
+        private ConcurrentDictionary<string, CancellationTokenSource> _cancellationTokenSources;
         public FileOperationsController(IWorkerFactory workerFactory, ILogProvider logProvider)
         {
             _logger = logProvider.GetLogger<FileOperationsController>();
             _workerFactory = workerFactory;
             _currentFile = new ConcurrentDictionary<string, FileOperationsModel>();
-            _cancellationTokenSource = new ConcurrentDictionary<string, CancellationTokenSource>();
+            _cancellationTokenSources = new ConcurrentDictionary<string, CancellationTokenSource>();
         }
 
         /// <summary>
@@ -82,7 +82,7 @@ namespace WindToolsWebService.Controllers
             {
                 // Read after ResetCancellationTokenSource so the token belongs to this call's
                 // fresh source. A cancel issued before the reset does not affect it.
-                CancellationToken cancellationToken = _cancellationTokenSource[DeviceConnectionModel.GetDeviceConnectionGuid(device)].Token;
+                CancellationToken cancellationToken = _cancellationTokenSources[DeviceConnectionModel.GetDeviceConnectionGuid(device)].Token;
                 file[0].DownloadKey = key;
                 FileServiceResult result = await fileService.ReadFileAsync(file[0].FileName, controllerFileStream, file[0].FileSize, cancellationToken);
                 // The null-forgiving operator assumes the service always fills LocalResult. A null
@@ -102,7 +102,7 @@ namespace WindToolsWebService.Controllers
         {
             ResetCancellationTokenSource(device);
             IFileService fileService = GetFileService(device);
-            CancellationToken ct = _cancellationTokenSource[DeviceConnectionModel.GetDeviceConnectionGuid(device)].Token;
+            CancellationToken ct = _cancellationTokenSources[DeviceConnectionModel.GetDeviceConnectionGuid(device)].Token;
             string deviceGuid = DeviceConnectionModel.GetDeviceConnectionGuid(device);
             // TryAdd only seeds an entry so that progress has a target. The loop below overwrites
             // it with each file in turn.
@@ -111,8 +111,8 @@ namespace WindToolsWebService.Controllers
             string key = Guid.NewGuid().ToString();
             Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), key));
 
-            using (FileStream zipMemoryStream = new FileStream(GetTempFileName(key, "ControllerFiles.zip"), FileMode.Create))
-            using (ZipArchive zipArchive = new ZipArchive(zipMemoryStream, ZipArchiveMode.Create, false))
+            using (FileStream zipFileStream = new FileStream(GetTempFileName(key, "ControllerFiles.zip"), FileMode.Create))
+            using (ZipArchive zipArchive = new ZipArchive(zipFileStream, ZipArchiveMode.Create, false))
             {
                 int filesIndex = 0;
                 foreach (FileOperationsModel file in files)
@@ -155,7 +155,7 @@ namespace WindToolsWebService.Controllers
         {
             ResetCancellationTokenSource(device);
             IFileService fileService = GetFileService(device);
-            CancellationToken ct = _cancellationTokenSource[DeviceConnectionModel.GetDeviceConnectionGuid(device)].Token;
+            CancellationToken ct = _cancellationTokenSources[DeviceConnectionModel.GetDeviceConnectionGuid(device)].Token;
             string deviceGuid = DeviceConnectionModel.GetDeviceConnectionGuid(device);
             _currentFile.TryAdd(deviceGuid, new FileOperationsModel());
 
@@ -336,7 +336,7 @@ namespace WindToolsWebService.Controllers
         {
             ResetCancellationTokenSource(device);
             IFileService fileService = GetFileService(device);
-            CancellationToken ct = _cancellationTokenSource[DeviceConnectionModel.GetDeviceConnectionGuid(device)].Token;
+            CancellationToken ct = _cancellationTokenSources[DeviceConnectionModel.GetDeviceConnectionGuid(device)].Token;
             string deviceGuid = DeviceConnectionModel.GetDeviceConnectionGuid(device);
             _currentFile.TryAdd(deviceGuid, new FileOperationsModel());
 
@@ -411,13 +411,13 @@ namespace WindToolsWebService.Controllers
         private void ResetCancellationTokenSource(IDeviceConnection device)
         {
             string deviceGuid = DeviceConnectionModel.GetDeviceConnectionGuid(device);
-            if (_cancellationTokenSource.TryRemove(deviceGuid, out CancellationTokenSource? oldSource))
+            if (_cancellationTokenSources.TryRemove(deviceGuid, out CancellationTokenSource? oldSource))
             {
                 oldSource.Dispose();
             }
             // TryAdd fails silently if a concurrent reset has already added a source. In that case
             // this call uses that other source.
-            _cancellationTokenSource.TryAdd(deviceGuid, new CancellationTokenSource());
+            _cancellationTokenSources.TryAdd(deviceGuid, new CancellationTokenSource());
         }
 
         public FileOperationsModel GetCurrentFile(string deviceGuid)
@@ -461,7 +461,7 @@ namespace WindToolsWebService.Controllers
         /// </summary>
         public void CancelFileOperation(string deviceGuid)
         {
-            if (_cancellationTokenSource.TryGetValue(deviceGuid, out CancellationTokenSource? source))
+            if (_cancellationTokenSources.TryGetValue(deviceGuid, out CancellationTokenSource? source))
             {
                 source.Cancel();
             }

@@ -245,10 +245,10 @@ public static class FileOperationsModule
                     return WriteErrorModelToResponse(context, "Device can not be found or no files to download");
                 }
 
-                List<ParameterDescriptor> parametersDescriptions = configurationController.AppConfig.Parameters.Select(x => x.Description).ToList();
+                List<ParameterDescriptor> parametersDescriptors = configurationController.AppConfig.Parameters.Select(x => x.Description).ToList();
                 return Results.Ok(await ExecuteFileOperation(deviceOperationsController, logger, device, async () =>
                 {
-                    return await fileOperationsController.DownloadConvertDataLogsToCsv(device, files, parametersDescriptions);
+                    return await fileOperationsController.DownloadConvertDataLogsToCsv(device, files, parametersDescriptors);
                 }));
             });
 

@@ -13,9 +13,9 @@ namespace WindToolsWebService.Modules
         /// Starts listening for system logs over udp broadcast
         /// </summary>
         [WindToolsMethod(WindToolsHttpMethod.Post, ApiRoute = "LogListener/Start", KebabCaseRoute = false)]
-        public static IResult StartListener(HttpContext context, [WindToolsRouteServices] ILogListenerController controllers)
+        public static IResult StartListener(HttpContext context, [WindToolsRouteServices] ILogListenerController controller)
         {
-            var logListener = controllers.LogListener;
+            var logListener = controller.LogListener;
             logListener.Start();
 
             // Returns 200 with the status code value as the body.
@@ -26,9 +26,9 @@ namespace WindToolsWebService.Modules
         /// Stops listening for system logs over udp broadcast and clears all logs that have been stored
         /// </summary>
         [WindToolsMethod(WindToolsHttpMethod.Post, ApiRoute = "LogListener/Stop", KebabCaseRoute = false)]
-        public static IResult StopListener(HttpContext context, [WindToolsRouteServices] ILogListenerController controllers)
+        public static IResult StopListener(HttpContext context, [WindToolsRouteServices] ILogListenerController controller)
         {
-            var logListener = controllers.LogListener;
+            var logListener = controller.LogListener;
             logListener.Stop();
 
             return Results.Ok(HttpStatusCode.OK);
@@ -40,9 +40,9 @@ namespace WindToolsWebService.Modules
         /// contain the device identification information in order to be serialized by the server
         /// </summary>
         [WindToolsMethod(WindToolsHttpMethod.Get, ApiRoute = "LogListener/Get", KebabCaseRoute = false)]
-        public static IResult GetRequestedLogInfo(HttpContext context, [WindToolsRouteServices] ILogListenerController controllers)
+        public static IResult GetRequestedLogInfo(HttpContext context, [WindToolsRouteServices] ILogListenerController controller)
         {
-            var logListener = controllers.LogListener;
+            var logListener = controller.LogListener;
 
             // A missing or unknown ConnectionType, or a TimeStamp that does not parse, gets a 400.
             if (!Enum.TryParse(context.Request.Query["ConnectionType"], out DeviceConnectionType type))

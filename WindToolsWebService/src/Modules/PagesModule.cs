@@ -92,12 +92,12 @@ public static class PagesModule
         });
 
         endpoints.MapPost(RestPaths.PolledSerialDevices,
-            ([FromBody] SerialDeviceModel polledDeviceName) =>
+            ([FromBody] SerialDeviceModel polledDevice) =>
             {
                 // The request model is sent back with Success set from the controller, so the
                 // client can tell whether the port was added.
-                polledDeviceName.Success = pagesController.AddPolledSerialDevice(polledDeviceName.DevicePortName);
-                return polledDeviceName;
+                polledDevice.Success = pagesController.AddPolledSerialDevice(polledDevice.DevicePortName);
+                return polledDevice;
             });
 
         endpoints.MapPost(RestPaths.RemovePolledSerialDevice,

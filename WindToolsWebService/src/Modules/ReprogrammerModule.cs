@@ -63,10 +63,10 @@ namespace WindToolsWebService.Modules
                     IDeviceConnection device = deviceConnectionManagerController.GetDeviceConnection(deviceConnectionModel);
 
                     // Parse out file
-                    var bulkUpdateFile = context.Request.Form.Files.FirstOrDefault();
+                    var firmwareFile = context.Request.Form.Files.FirstOrDefault();
                     // An unknown device and a missing file share one error, so the message cannot
                     // tell the client which one failed.
-                    if (device == null || bulkUpdateFile == null)
+                    if (device == null || firmwareFile == null)
                     {
                         return Results.BadRequest(new ErrorModel()
                         {
@@ -80,11 +80,11 @@ namespace WindToolsWebService.Modules
                     // is not read while the device is held.
                     using (MemoryStream memoryStream = new MemoryStream())
                     {
-                        await bulkUpdateFile.CopyToAsync(memoryStream);
+                        await firmwareFile.CopyToAsync(memoryStream);
                         fileContents = memoryStream.ToArray();
                     }
                     return Results.Ok(await ExecuteReprogramming(deviceOperationsController, logger, device,
-                        async () => { return await reprogrammingController.ReprogramController(device, fileContents, bulkUpdateFile.FileName); }));
+                        async () => { return await reprogrammingController.ReprogramController(device, fileContents, firmwareFile.FileName); }));
                 });
                 return endpoints;
             }
